@@ -13,7 +13,7 @@ namespace RALRAREX.ERP.RfidReader
 {
     public class RfidReaderService : IDisposable
     {
-        const string CERTIFICATE_BASE64_STRING = "<BASE64_ENCODED_CA_CERTIFICATE>";
+        const string CERTIFICATE_BASE64_STRING = "MIIDGTCCAgGgAwIBAgIUILHbcOK/r/xgdWe23wYsnA4QqGwwDQYJKoZIhvcNAQELBQAwGzEZMBcGA1UEAwwQU2VjdXJpdHkgUkZJRCBDQTAgFw0yNjEyMTMyMzA3MjBaGA8yMTI2MTExOTIzMDcyMFowGzEZMBcGA1UEAwwQU2VjdXJpdHkgUkZJRCBDQTCCASIwDQYJKoZIhvcNAQEBBQADggEPADCCAQoCggEBAKbLoe6xG9KyR7efFkgfY8tVknJrKsWqBz2VNiWbg3qvh8cUROq91nluJBDqKn0BoAk0tEf+yy2RM8ff9JttrDPkOwkbyCOWYj6ULWu+xVtEfWEjo/BzDzHqgbXJVta2zOZpHIuGo0gh7Djb3lpy5sSXvKDRrnuxHr0ybImbwmTw/kAcmPC3BjMsfM3IyVE2eULHIQoYQvX9tgjj1f8BDiqVsXkRIDqEnSLyOBRKzJi/Uf5JrYs8yhXDBbya/4ZFwcLw2tqqWat444JcfKWJe1ysz3ZINFLODt9wqeUPWi1ifzA+vqwia9s/6D0wBLxmu4pxql4lFkxj1XOgGTVtTncCAwEAAaNTMFEwHQYDVR0OBBYEFL5w3TMdzpqxVA2pTn8IuVXmzuw2MB8GA1UdIwQYMBaAFL5w3TMdzpqxVA2pTn8IuVXmzuw2MA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADggEBAFzXvvaU/bCnZh4Y2PJ9RsxhxcXUmMzrZ44hY3eYq4Sm775JtxlT8wELQJ8CQsOIpYbjQkM0FaabOzyx+DQ52OHxrHMZjoemK+xauI7uOPs8N7E+RQL4FwnGAAejzc9wuujgxjN58OsH/06j1h+2hNYxzujsme0ntnrMkUQMwFG3rn1KJckJzyBlLOPZ63dT+S4m4GwpKBZi43C4cGRtaqs3IRPIVtdlFdLA2hjj3KvvE3XQF+HJDl2Gflk/icOlHUqPFOdJS2SmlcVxF0OudqbiXWJgfkIWPaVw8r8p8C7RPTR+WsbWeCm97mR8F+96sdWAVcXrAI7gXS1mNIG4mbg=";
 
         readonly IHubContext _hubContext = GlobalHost.ConnectionManager.GetHubContext<RfidReaderHub>();
         MiFare.Devices.SmartCardReader _reader;
@@ -77,6 +77,11 @@ namespace RALRAREX.ERP.RfidReader
 
                     foundReader.CardAdded += HandleCardAdded;
                     foundReader.CardRemoved += HandleCardRemoved;
+
+                    // Only the copy holding the handlers is kept, so it is the one detached and
+                    // disposed later. Assigned after the checks above, which compare against the
+                    // previous poll's reader; assigning earlier would hide every change.
+                    _reader = foundReader;
                 }
                 else if (foundReader != null)
                 {
@@ -94,10 +99,6 @@ namespace RALRAREX.ERP.RfidReader
                         _log.Warn("Failed to find card reader.");
                     }
                 }
-
-                // Assigned after the checks above, which compare against the previous poll's
-                // reader; assigning earlier would hide every change.
-                _reader = foundReader;
 
                 // Skips the last wait once Stop has been requested, so Stop returns sooner.
                 if (!_stopping)
@@ -137,8 +138,7 @@ namespace RALRAREX.ERP.RfidReader
         {
             // The certificate is parsed again for each card; only its public key is used.
             var certBytes = Convert.FromBase64String(CERTIFICATE_BASE64_STRING);
-            var cert = new X509Certificate2();
-            cert.Import(certBytes);
+            var cert = new X509Certificate2(certBytes);
 
             using (var rsa = cert.GetRSAPublicKey())
             {

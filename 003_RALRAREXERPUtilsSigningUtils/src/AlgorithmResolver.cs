@@ -33,8 +33,7 @@ namespace RALRAREX.ERP.Utils.SigningUtils
         /// </summary>
         public static string ResolveEncryptionAlgorithm(string certificate)
         {
-            var x509 = new X509Certificate2();
-            x509.Import(Convert.FromBase64String(certificate));
+            var x509 = new X509Certificate2(Convert.FromBase64String(certificate));
 
             return ResolveEncryptionAlgorithm(x509);
         }
@@ -68,8 +67,7 @@ namespace RALRAREX.ERP.Utils.SigningUtils
 
         public static string ResolveSignatureAlgorithm(string atr, string certificate)
         {
-            var x509 = new X509Certificate2();
-            x509.Import(Convert.FromBase64String(certificate));
+            var x509 = new X509Certificate2(Convert.FromBase64String(certificate));
 
             return ResolveSignatureAlgorithm(atr, x509);
         }

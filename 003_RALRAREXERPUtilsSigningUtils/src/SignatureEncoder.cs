@@ -35,8 +35,8 @@ namespace RALRAREX.ERP.Utils.SigningUtils
         }
 
         /// <summary>
-        /// DER input becomes R followed by S. Input that is not DER, or fails to parse, is returned
-        /// unchanged.
+        /// DER input becomes R followed by S, each read back as unsigned bytes. Input that is not
+        /// DER, or fails to parse, is returned unchanged.
         /// </summary>
         public static byte[] DecodeECCSignature(byte[] signatureBytes)
         {
@@ -46,8 +46,8 @@ namespace RALRAREX.ERP.Utils.SigningUtils
                 {
                     DerSequence asn1 = (DerSequence)new Asn1StreamParser(signatureBytes).ReadObject().ToAsn1Object();
 
-                    byte[] signaturePartR = ((DerInteger)((Asn1Sequence)asn1)[0]).Value.ToByteArray();
-                    byte[] signaturePartS = ((DerInteger)((Asn1Sequence)asn1)[1]).Value.ToByteArray();
+                    byte[] signaturePartR = ((DerInteger)((Asn1Sequence)asn1)[0]).Value.ToByteArrayUnsigned();
+                    byte[] signaturePartS = ((DerInteger)((Asn1Sequence)asn1)[1]).Value.ToByteArrayUnsigned();
 
                     signatureBytes = signaturePartR.Concat(signaturePartS).ToArray();
                 }

@@ -134,8 +134,7 @@ namespace RALRAREX.SmartCard.API
                                     Check(NativeMethods.CryptGetKeyParam(hUserKey, (uint)WinSCryptKeyParamType.KpCertificate, null, out uint dataLength, 0));
                                     byte[] certBytes = new byte[dataLength];
                                     Check(NativeMethods.CryptGetKeyParam(hUserKey, (uint)WinSCryptKeyParamType.KpCertificate, certBytes, out dataLength, 0));
-                                    X509Certificate2 certificate = new X509Certificate2();
-                                    certificate.Import(certBytes);
+                                    X509Certificate2 certificate = new X509Certificate2(certBytes);
                                     if (!string.IsNullOrEmpty(certificate.Thumbprint))
                                     {
                                         // Dictionary.Add throws on a duplicate key. The same
