@@ -61,7 +61,8 @@ namespace RALRAREX.Tests
         [Fact]
         public void RawSignatureBecomesDerOfPositiveIntegersAndDecodesBack()
         {
-            var raw = Enumerable.Range(0, 64).Select(i => (byte)(0x80 + i)).ToArray();
+            // R has its top bit set; S starts with a zero byte.
+            var raw = Enumerable.Range(0, 64).Select(i => (byte)(i == 32 ? 0 : 0x80 + i)).ToArray();
 
             var der = SignatureEncoder.EncodeECCSignature(raw);
 

@@ -47,6 +47,7 @@ namespace RALRAREX.Tests
         {
             File.Copy(TestData.File("ec.cer"), Path.Combine(Reader("Reader A", SignatureCardAtr, "Signature Card"), "certificate"));
             Reader("Reader B", PlainCardAtr, "Plain Card");
+            Reader("Reader C", PlainCardAtr);
             var log = new List<string>();
 
             var atrMap = SmartCardAPI.TestGetAtrMap(log.Add);

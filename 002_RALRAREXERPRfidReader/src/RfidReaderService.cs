@@ -32,18 +32,17 @@ namespace RALRAREX.ERP.RfidReader
 
         public void Start()
         {
-            _execution = Task.Run((Action)Run);
+            _execution = Task.Run((Func<Task>)Run);
         }
 
         public void Stop()
         {
             _stopping = true;
-            // Run is async void, so the task from Task.Run may finish at its first await, and this
-            // wait does not always cover the whole loop.
+            // Task.Run hands back the task of the whole loop, so this waits until the loop ends.
             _execution.Wait();
         }
 
-        async void Run()
+        async Task Run()
         {
             while (!_stopping)
             {

@@ -35,8 +35,8 @@ namespace RALRAREX.ERP.Utils.SigningUtils
         }
 
         /// <summary>
-        /// DER input becomes R followed by S, each read back as unsigned bytes. Input that is not
-        /// DER, or fails to parse, is returned unchanged.
+        /// DER input becomes R followed by S, each read back as unsigned bytes of equal length.
+        /// Input that is not DER, or fails to parse, is returned unchanged.
         /// </summary>
         public static byte[] DecodeECCSignature(byte[] signatureBytes)
         {
@@ -49,7 +49,10 @@ namespace RALRAREX.ERP.Utils.SigningUtils
                     byte[] signaturePartR = ((DerInteger)((Asn1Sequence)asn1)[0]).Value.ToByteArrayUnsigned();
                     byte[] signaturePartS = ((DerInteger)((Asn1Sequence)asn1)[1]).Value.ToByteArrayUnsigned();
 
-                    signatureBytes = signaturePartR.Concat(signaturePartS).ToArray();
+                    // Both halves are left-padded with zeros to the longer one's length, so the
+                    // output splits into two equal halves again.
+                    int octets = Math.Max(signaturePartR.Length, signaturePartS.Length);
+                    signatureBytes = new byte[octets - signaturePartR.Length].Concat(signaturePartR).Concat(new byte[octets - signaturePartS.Length]).Concat(signaturePartS).ToArray();
                 }
                 catch (Exception)
                 {

@@ -8,9 +8,9 @@ namespace RALRAREX.SmartCard.API
     public static class NativeMethods
     {
         /// <summary>
-        /// The runtime can overwrite the last error between calls, and SetLastError is not set on
-        /// these imports. The code reported by GetLastError may therefore not belong to the failed
-        /// call.
+        /// The runtime can overwrite the last error between calls, so Check reads
+        /// Marshal.GetLastWin32Error instead, which the Advapi32 imports below save with
+        /// SetLastError.
         /// </summary>
         [DllImport("Kernel32.dll")]
         internal static extern uint GetLastError();
@@ -51,17 +51,17 @@ namespace RALRAREX.SmartCard.API
         [DllImport("Advapi32.dll")]
         internal static extern bool CryptReleaseContext(IntPtr hContext, int dwFlags = 0);
 
-        [DllImport("Advapi32.dll")]
+        [DllImport("Advapi32.dll", SetLastError = true)]
         internal static extern bool CryptAcquireContext(out WinCryptContext phProv, string szContainer, string szProvider, uint dwProvType, uint dwFlags);
 
-        [DllImport("Advapi32.dll")]
-        internal static extern bool CryptGetUserKey(WinCryptContext hProv, uint dwKeySpec, out uint phUserKey);
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        internal static extern bool CryptGetUserKey(WinCryptContext hProv, uint dwKeySpec, out IntPtr phUserKey);
 
         /// <summary>
-        /// The key handle is passed as uint. The first call with null pbData returns only the byte
+        /// The key handle is pointer-sized. The first call with null pbData returns only the byte
         /// length.
         /// </summary>
-        [DllImport("Advapi32.dll")]
-        internal static extern bool CryptGetKeyParam(uint hKey, uint dwParam, byte[] pbData, out uint pdwDataLen, uint dwFlags);
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        internal static extern bool CryptGetKeyParam(IntPtr hKey, uint dwParam, byte[] pbData, out uint pdwDataLen, uint dwFlags);
     }
 }

@@ -3,6 +3,7 @@ using RALRAREX.SmartCard.API.Enums;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -129,7 +130,7 @@ namespace RALRAREX.SmartCard.API
                                 {
                                     // Only the AT_SIGNATURE key is read, so a card holding just an
                                     // exchange key ends up in the catch block.
-                                    Check(NativeMethods.CryptGetUserKey(cryptContext, (uint)WinSCryptUserKeyType.AtSignature, out uint hUserKey));
+                                    Check(NativeMethods.CryptGetUserKey(cryptContext, (uint)WinSCryptUserKeyType.AtSignature, out IntPtr hUserKey));
 
                                     Check(NativeMethods.CryptGetKeyParam(hUserKey, (uint)WinSCryptKeyParamType.KpCertificate, null, out uint dataLength, 0));
                                     byte[] certBytes = new byte[dataLength];
@@ -146,9 +147,9 @@ namespace RALRAREX.SmartCard.API
                                 catch (Exception ex)
                                 {
                                     Log($"Context operation failed. {ex}");
-                                    // A second provider failure adds the empty key a second time.
-                                    // That Add throws outside this try block and ends the run.
-                                    atrMap.Add(string.Empty, BitConverter.ToString(state.ATRBytes, 0, state.ATRLength).Replace("-", ""));
+                                    // Each provider failure sets the empty key, so a second one
+                                    // replaces the ATR there and the run goes on.
+                                    atrMap[string.Empty] = BitConverter.ToString(state.ATRBytes, 0, state.ATRLength).Replace("-", "");
                                 }
 
                                 Log($"ATR {BitConverter.ToString(state.ATRBytes, 0, state.ATRLength).Replace("-", "")}");
@@ -173,7 +174,7 @@ namespace RALRAREX.SmartCard.API
         {
             if (!status)
             {
-                throw new Exception($"Crypt operation failed {NativeMethods.GetLastError()}");
+                throw new Exception($"Crypt operation failed {(uint)Marshal.GetLastWin32Error()}");
             }
         }
         /// <summary>

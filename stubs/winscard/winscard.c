@@ -1,10 +1,11 @@
-/* Stand-in for Windows' WinSCard.dll, Advapi32.dll and Kernel32.dll (smart cards and CryptoAPI
- * over a card reader), built as libWinSCard.so, libAdvapi32.so and libKernel32.so. It exports
- * only what RALRAREX.SmartCard.API's NativeMethods calls and works over the simulated readers:
+/* Stand-in for Windows' WinSCard.dll and Advapi32.dll (smart cards and CryptoAPI over a card
+ * reader), built as libWinSCard.so and libAdvapi32.so. It exports only what
+ * RALRAREX.SmartCard.API's NativeMethods calls and works over the simulated readers:
  * each sub-folder of $SMARTCARD_READERS is a reader, whose files `atr`, `card`, `csp` and
  * `certificate` hold the inserted card, its registered card type and CSP, and its signature
  * key's DER certificate. */
 #include <dirent.h>
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -18,6 +19,7 @@
 #define SCARD_STATE_PRESENT 0x20
 #define AT_SIGNATURE 2
 #define KP_CERTIFICATE 26
+#define NTE_BAD_KEY 0x80090003
 #define NTE_BAD_TYPE 0x8009000A
 #define NTE_NO_KEY 0x8009000D
 
@@ -29,7 +31,6 @@ typedef struct
     unsigned char atr[36];
 } reader_state;
 
-static uint32_t last_error;
 /* The reader folder of each open crypt context; the handle is its index + 1. */
 static char opened[64][256];
 
@@ -126,11 +127,6 @@ static void give(void *buffer, uint32_t *length, const void *data, uint32_t n)
     *length = n;
 }
 
-uint32_t GetLastError(void)
-{
-    return last_error;
-}
-
 uint32_t SCardEstablishContext(uint32_t scope, void *reserved1, void *reserved2, intptr_t *context)
 {
     *context = 1;
@@ -205,7 +201,9 @@ uint32_t SCardGetCardTypeProviderNameA(intptr_t context, const char *card, uint3
     return 0;
 }
 
-/* A null container opens the card inserted in a reader of that CSP. */
+/* A failed CryptoAPI call leaves its Windows error code in errno, which Mono saves as the last
+ * Win32 error of an import declared with SetLastError.
+ * A null container opens the card inserted in a reader of that CSP. */
 int CryptAcquireContext(intptr_t *context, const char *container, const char *provider, uint32_t type, uint32_t flags)
 {
     for (int slot = 0; slot < 64; slot++)
@@ -218,7 +216,7 @@ int CryptAcquireContext(intptr_t *context, const char *container, const char *pr
             return 1;
         }
     }
-    last_error = SCARD_E_NO_SMARTCARD;
+    errno = SCARD_E_NO_SMARTCARD;
     return 0;
 }
 
@@ -228,25 +226,32 @@ int CryptReleaseContext(intptr_t context, int flags)
     return 1;
 }
 
-int CryptGetUserKey(intptr_t context, uint32_t key_spec, uint32_t *key)
+/* A key handle is pointer-sized, as in Windows: it points at its context's reader folder. */
+int CryptGetUserKey(intptr_t context, uint32_t key_spec, uintptr_t *key)
 {
     char der[1];
     if (key_spec != AT_SIGNATURE || read_file(opened[context - 1], "certificate", der, 1) < 0)
     {
-        last_error = NTE_NO_KEY;
+        errno = NTE_NO_KEY;
         return 0;
     }
-    *key = context;
+    *key = (uintptr_t)opened[context - 1];
     return 1;
 }
 
-int CryptGetKeyParam(uint32_t key, uint32_t param, unsigned char *data, uint32_t *length, uint32_t flags)
+int CryptGetKeyParam(uintptr_t key, uint32_t param, unsigned char *data, uint32_t *length, uint32_t flags)
 {
     char der[16384];
-    long n = param == KP_CERTIFICATE ? read_file(opened[key - 1], "certificate", der, sizeof der) : -1;
+    uintptr_t slot = (key - (uintptr_t)opened) / sizeof opened[0];
+    if (slot >= 64 || key != (uintptr_t)opened[slot])
+    {
+        errno = NTE_BAD_KEY;
+        return 0;
+    }
+    long n = param == KP_CERTIFICATE ? read_file(opened[slot], "certificate", der, sizeof der) : -1;
     if (n < 0)
     {
-        last_error = NTE_BAD_TYPE;
+        errno = NTE_BAD_TYPE;
         return 0;
     }
     give(data, length, der, n);

@@ -7,7 +7,7 @@ namespace RALRAREX.SmartCard.API.Enums
         /// </summary>
         AlgSha1 = 0x00008004,  // CALG_SHA1
         AlgSha256 = 0x0000800c,  // CALG_SHA_256
-        CALG_ECDSA = 0x000022c3,
+        CALG_ECDSA = 0x00002203,
     }
 
     public enum WinSCryptKeyParamType : uint
