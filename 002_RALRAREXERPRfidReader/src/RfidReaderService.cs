@@ -16,7 +16,7 @@ namespace RALRAREX.ERP.RfidReader
         const string CERTIFICATE_BASE64_STRING = "MIIDGTCCAgGgAwIBAgIUILHbcOK/r/xgdWe23wYsnA4QqGwwDQYJKoZIhvcNAQELBQAwGzEZMBcGA1UEAwwQU2VjdXJpdHkgUkZJRCBDQTAgFw0yNjEyMTMyMzA3MjBaGA8yMTI2MTExOTIzMDcyMFowGzEZMBcGA1UEAwwQU2VjdXJpdHkgUkZJRCBDQTCCASIwDQYJKoZIhvcNAQEBBQADggEPADCCAQoCggEBAKbLoe6xG9KyR7efFkgfY8tVknJrKsWqBz2VNiWbg3qvh8cUROq91nluJBDqKn0BoAk0tEf+yy2RM8ff9JttrDPkOwkbyCOWYj6ULWu+xVtEfWEjo/BzDzHqgbXJVta2zOZpHIuGo0gh7Djb3lpy5sSXvKDRrnuxHr0ybImbwmTw/kAcmPC3BjMsfM3IyVE2eULHIQoYQvX9tgjj1f8BDiqVsXkRIDqEnSLyOBRKzJi/Uf5JrYs8yhXDBbya/4ZFwcLw2tqqWat444JcfKWJe1ysz3ZINFLODt9wqeUPWi1ifzA+vqwia9s/6D0wBLxmu4pxql4lFkxj1XOgGTVtTncCAwEAAaNTMFEwHQYDVR0OBBYEFL5w3TMdzpqxVA2pTn8IuVXmzuw2MB8GA1UdIwQYMBaAFL5w3TMdzpqxVA2pTn8IuVXmzuw2MA8GA1UdEwEB/wQFMAMBAf8wDQYJKoZIhvcNAQELBQADggEBAFzXvvaU/bCnZh4Y2PJ9RsxhxcXUmMzrZ44hY3eYq4Sm775JtxlT8wELQJ8CQsOIpYbjQkM0FaabOzyx+DQ52OHxrHMZjoemK+xauI7uOPs8N7E+RQL4FwnGAAejzc9wuujgxjN58OsH/06j1h+2hNYxzujsme0ntnrMkUQMwFG3rn1KJckJzyBlLOPZ63dT+S4m4GwpKBZi43C4cGRtaqs3IRPIVtdlFdLA2hjj3KvvE3XQF+HJDl2Gflk/icOlHUqPFOdJS2SmlcVxF0OudqbiXWJgfkIWPaVw8r8p8C7RPTR+WsbWeCm97mR8F+96sdWAVcXrAI7gXS1mNIG4mbg=";
 
         readonly IHubContext _hubContext = GlobalHost.ConnectionManager.GetHubContext<RfidReaderHub>();
-        MiFare.Devices.SmartCardReader _reader;
+        SmartCardReader _reader;
 
         Task _execution;
         bool _stopping;
@@ -111,7 +111,7 @@ namespace RALRAREX.ERP.RfidReader
         {
             try
             {
-                var uid = (string)null;
+                string uid = null;
                 using (var card = FactoryMethods.CreateMiFareCard(e.SmartCard))
                 {
                     // The identifier is encrypted before it is logged or sent, so only the private
@@ -162,7 +162,7 @@ namespace RALRAREX.ERP.RfidReader
         {
             // The old binding on port 35520 is deleted first, since adding a binding that already
             // exists makes netsh fail.
-            using (var process = new System.Diagnostics.Process()
+            using (var process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -194,7 +194,7 @@ namespace RALRAREX.ERP.RfidReader
         /// </summary>
         private static void NetshAddUrl()
         {
-            using (var process = new System.Diagnostics.Process()
+            using (var process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
