@@ -46,8 +46,8 @@ namespace RALRAREX.ERP.Utils.SigningUtils
                 {
                     DerSequence asn1 = (DerSequence)new Asn1StreamParser(signatureBytes).ReadObject().ToAsn1Object();
 
-                    byte[] signaturePartR = ((DerInteger)((Asn1Sequence)asn1)[0]).Value.ToByteArrayUnsigned();
-                    byte[] signaturePartS = ((DerInteger)((Asn1Sequence)asn1)[1]).Value.ToByteArrayUnsigned();
+                    byte[] signaturePartR = ((DerInteger)asn1[0]).Value.ToByteArrayUnsigned();
+                    byte[] signaturePartS = ((DerInteger)asn1[1]).Value.ToByteArrayUnsigned();
 
                     // Both halves are left-padded with zeros to the longer one's length, so the
                     // output splits into two equal halves again.
@@ -86,9 +86,7 @@ namespace RALRAREX.ERP.Utils.SigningUtils
             v.Add(new DerInteger(new BigInteger(1, signaturePartR)));
             v.Add(new DerInteger(new BigInteger(1, signaturePartS)));
 
-            signatureBytes = new DerSequence(v).GetDerEncoded();
-
-            return signatureBytes;
+            return new DerSequence(v).GetDerEncoded();
         }
     }
 }
