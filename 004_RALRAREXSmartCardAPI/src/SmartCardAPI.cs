@@ -39,7 +39,7 @@ namespace RALRAREX.SmartCard.API
                 // once, filling RdrEventState and the ATR for each reader.
                 Check(NativeMethods.SCardGetStatusChange(context, 0, readerStates, readerStates.Length));
 
-                foreach (WinSCardReaderState state in readerStates.Where(r => r.RdrEventState.HasFlag(WinSCardReaderStateFlag.SCardStatePresent)).ToList())
+                foreach (WinSCardReaderState state in readerStates.Where(r => r.RdrEventState.HasFlag(WinSCardReaderStateFlag.SCardStatePresent)))
                 {
                     if (sb.Length > 0)
                     {
@@ -83,7 +83,7 @@ namespace RALRAREX.SmartCard.API
                 }
                 else
                 {
-                    Log($"No readers found.");
+                    Log("No readers found.");
                 }
 
                 Log("");
@@ -103,20 +103,20 @@ namespace RALRAREX.SmartCard.API
 
                     // Size query and then a fill, the same two-call pattern as SCardListReaders.
                     // An ATR that matches no registered card type ends the run through Check.
-                    Check(NativeMethods.SCardListCards(context, state.ATRBytes, IntPtr.Zero, 0, null, out int cchProperty));
-                    byte[] bytes = new byte[cchProperty];
-                    Check(NativeMethods.SCardListCards(context, state.ATRBytes, IntPtr.Zero, 0, bytes, out cchProperty));
+                    Check(NativeMethods.SCardListCards(context, state.ATRBytes, IntPtr.Zero, 0, null, out int cchCards));
+                    byte[] cardNameBytes = new byte[cchCards];
+                    Check(NativeMethods.SCardListCards(context, state.ATRBytes, IntPtr.Zero, 0, cardNameBytes, out cchCards));
 
-                    ParseNames(bytes).ForEach(cardName =>
+                    ParseNames(cardNameBytes).ForEach(cardName =>
                     {
                         Log($"CardName: '{cardName}'");
                         Check(NativeMethods.SCardGetCardTypeProviderName(context, cardName, (uint)WinSCardProviderType.SCardProviderCsp, null, out int pcchProvider));
-                        byte[] namesBytes = new byte[pcchProvider];
-                        Check(NativeMethods.SCardGetCardTypeProviderName(context, cardName, (uint)WinSCardProviderType.SCardProviderCsp, namesBytes, out pcchProvider));
+                        byte[] providerNameBytes = new byte[pcchProvider];
+                        Check(NativeMethods.SCardGetCardTypeProviderName(context, cardName, (uint)WinSCardProviderType.SCardProviderCsp, providerNameBytes, out pcchProvider));
 
-                        var namesBytess = ParseNames(namesBytes).ToList();
+                        var providerNames = ParseNames(providerNameBytes);
 
-                        foreach (var providerName in namesBytess)
+                        foreach (var providerName in providerNames)
                         {
                             Log($"ProviderName: '{providerName}' check started.");
 
@@ -196,17 +196,17 @@ namespace RALRAREX.SmartCard.API
         private static List<string> ParseNames(IEnumerable<byte> bytes)
         {
             List<string> names = new List<string>();
-            var cfNameString = string.Empty;
-            foreach (byte readerNameByte in bytes)
+            var name = string.Empty;
+            foreach (byte nameByte in bytes)
             {
-                if (readerNameByte != '\0')
+                if (nameByte != '\0')
                 {
-                    cfNameString += (char)readerNameByte;
+                    name += (char)nameByte;
                 }
-                else if (!string.IsNullOrEmpty(cfNameString))
+                else if (!string.IsNullOrEmpty(name))
                 {
-                    names.Add(cfNameString);
-                    cfNameString = string.Empty;
+                    names.Add(name);
+                    name = string.Empty;
                 }
             }
             return names;
